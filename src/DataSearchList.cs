@@ -42,7 +42,7 @@ namespace EvriTor
                     GetValue(_source, null);
 
                 _eventHandlerListType = _sourceEventHandlerList.GetType();
-                _headFI = _eventHandlerListType.GetField("head",BindingFlags.NonPublic | BindingFlags.Instance);
+                _headFI = _eventHandlerListType.GetField("head",BindingFlags.NonPublic | BindingFlags.Instance) ?? _eventHandlerListType.GetField("_head",BindingFlags.NonPublic | BindingFlags.Instance);
             }
 
             private void BuildList()
@@ -55,10 +55,13 @@ namespace EvriTor
                 {
                     Type eventEntryType = listEntry.GetType();
                     FieldInfo delegateFI = eventEntryType.GetField("handler",
+                        BindingFlags.NonPublic | BindingFlags.Instance) ?? eventEntryType.GetField("_handler",
                         BindingFlags.NonPublic | BindingFlags.Instance);
                     FieldInfo keyFI = eventEntryType.GetField("key",
+                        BindingFlags.NonPublic | BindingFlags.Instance) ?? eventEntryType.GetField("_key",
                         BindingFlags.NonPublic | BindingFlags.Instance);
                     FieldInfo nextFI = eventEntryType.GetField("next",
+                        BindingFlags.NonPublic | BindingFlags.Instance) ?? eventEntryType.GetField("_next",
                         BindingFlags.NonPublic | BindingFlags.Instance);
 
                     BuildListWalk(listEntry, delegateFI, keyFI, nextFI);
@@ -184,6 +187,7 @@ namespace EvriTor
             this.dataGridView1.Location = new System.Drawing.Point(0, 0);
             this.dataGridView1.MultiSelect = false;
             this.dataGridView1.Name = "dataGridView1";
+            this.dataGridView1.ReadOnly = true;
             this.dataGridView1.RowHeadersVisible = false;
             this.dataGridView1.SelectionMode = System.Windows.Forms.DataGridViewSelectionMode.CellSelect;
             this.dataGridView1.Size = new System.Drawing.Size(149, 148);
@@ -238,6 +242,7 @@ namespace EvriTor
         KeyEventHandler k;
         KeyEventHandler gk;
         KeyEventHandler gek;
+        Control gec;
 
         DataTable sourceDataTable;
         Form oParent;
@@ -734,6 +739,8 @@ namespace EvriTor
             {
                 FieldInfo fi = TypeTarget.GetField(
                     eventFieldName,
+                    BindingFlags.Static | BindingFlags.Instance |BindingFlags.NonPublic) ?? TypeTarget.GetField(
+                    eventName + "Event",
                     BindingFlags.Static | BindingFlags.Instance |BindingFlags.NonPublic);
                 if(fi != null)
                 {
@@ -807,7 +814,7 @@ namespace EvriTor
                 {
                     FillValuesAndRaiseEventTextBox();                    
                 }
-                else if (!dataGridView1.Focused && !Focused)
+                else if (!dataGridView1.ContainsFocus && !ContainsFocus)
                 {
                     Visible = false;
                     FillValuesAndRaiseEventTextBox();
@@ -958,7 +965,7 @@ namespace EvriTor
                 {
                     if (dataGridView1.CurrentCell != null)
                     {
-                        string sCurrentColumnName = sourcedt.Columns[dataGridView1.CurrentCell.ColumnIndex].ColumnName.ToString();
+                        string sCurrentColumnName = sourcedt.Columns[returncol].ColumnName.ToString();
 
                         if (dataGridView1.CurrentRow.Index != PreviousRow)
                         {
@@ -1091,7 +1098,7 @@ namespace EvriTor
             {
                 if (datasearchtextbox != null)
                 {
-                    if (!datasearchtextbox.Focused && !Focused)
+                    if (!datasearchtextbox.ContainsFocus && !ContainsFocus)
                     {
                         Visible = false;
                         FillValuesAndRaiseEventTextBox();
@@ -1100,7 +1107,7 @@ namespace EvriTor
 
                 if (datasearchgrid != null)
                 {
-                    if (!datasearchgrid.Focused && !Focused)
+                    if (!datasearchgrid.ContainsFocus && !ContainsFocus)
                     {
                         Visible = false;
                         FillValuesAndRaiseEventGrid();
@@ -1133,7 +1140,7 @@ namespace EvriTor
             {
                 if (datasearchtextbox != null)
                 {
-                    if (!datasearchtextbox.Focused && !dataGridView1.Focused)
+                    if (!datasearchtextbox.ContainsFocus && !dataGridView1.ContainsFocus)
                     {
                         Visible = false;
                         FillValuesAndRaiseEventTextBox();
@@ -1142,7 +1149,7 @@ namespace EvriTor
 
                 if (datasearchgrid != null)
                 {
-                    if (!datasearchgrid.Focused && !dataGridView1.Focused)
+                    if (!datasearchgrid.ContainsFocus && !dataGridView1.ContainsFocus)
                     {
                         Visible = false;
                         FillValuesAndRaiseEventGrid();
@@ -1192,8 +1199,9 @@ namespace EvriTor
         {
             try
             {
-                if (gek == null)
+                if (gec != datasearchgrid.EditingControl)
                 {
+                    gec = datasearchgrid.EditingControl;
                     gek = new KeyEventHandler(EditingControl_KeyDown);
                     Attachevent(datasearchgrid.EditingControl, "KeyDown", gek);
 
@@ -1415,7 +1423,7 @@ namespace EvriTor
                 {
                     FillValuesAndRaiseEventGrid();
                 }
-                else if (!dataGridView1.Focused && !Focused)
+                else if (!dataGridView1.ContainsFocus && !ContainsFocus)
                 {
                     Visible = false;
                     FillValuesAndRaiseEventGrid();
@@ -1468,6 +1476,7 @@ namespace EvriTor
             try
             {
                 SuspendLayout();
+                Visible = true;
                 setGrid();
 
                 if (datasearchtextbox != null)
@@ -1487,7 +1496,6 @@ namespace EvriTor
                         FindPosAndPosition((string)datasearchgrid.CurrentCell.Value);
                     }
                 }
-                Visible = true;
                 Focus();
                 BringToFront();
                 ResumeLayout();
