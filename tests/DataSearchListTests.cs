@@ -30,14 +30,11 @@ namespace DataSearchListTests
         {
             TextBox textBox = new TextBox();
             DataSearchList list = new DataSearchList();
-            using (Host.Show(textBox, list))
+            using (Host.ShowTextBoxList(textBox, list, Host.Cities()))
             {
-                Host.Bind(list, Host.Cities());
-                list.DataSearchTextBox = textBox;
                 int ok = 0, escape = 0;
                 list.OKPressed += () => ok++;
                 list.EscapePressed += () => escape++;
-                textBox.Focus();
 
                 Host.Type(textBox, "b");
                 Assert.Equal("Berlin", textBox.Text);
@@ -69,12 +66,8 @@ namespace DataSearchListTests
         {
             TextBox textBox = new TextBox();
             DataSearchList list = new DataSearchList();
-            using (Host.Show(textBox, list))
+            using (Host.ShowTextBoxList(textBox, list, Host.Cities()))
             {
-                Host.Bind(list, Host.Cities());
-                list.DataSearchTextBox = textBox;
-                textBox.Focus();
-
                 Host.Type(textBox, "bx");
                 Assert.Equal("B", textBox.Text);
                 Assert.True(list.Visible);
@@ -87,10 +80,9 @@ namespace DataSearchListTests
             TextBox textBox = new TextBox();
             TextBox next = new TextBox();
             DataSearchList list = new DataSearchList();
-            using (Host.Show(textBox, next, list))
+            using (Form form = Host.ShowTextBoxList(textBox, list, Host.Cities()))
             {
-                Host.Bind(list, Host.Cities());
-                list.DataSearchTextBox = textBox;
+                form.Controls.Add(next);
                 int ok = 0, escape = 0;
                 list.OKPressed += () => ok++;
                 list.EscapePressed += () => escape++;
@@ -185,11 +177,8 @@ namespace DataSearchListTests
             TextBox textBox = new TextBox();
             DataSearchList list = new DataSearchList();
             DataTable cities = Host.Cities();
-            using (Host.Show(textBox, list))
+            using (Host.ShowTextBoxList(textBox, list, cities))
             {
-                Host.Bind(list, cities);
-                list.DataSearchTextBox = textBox;
-                textBox.Focus();
                 Host.Key(textBox, Keys.Return);
                 DataGridView grid = Host.Grid(list);
 
@@ -212,13 +201,10 @@ namespace DataSearchListTests
         {
             TextBox textBox = new TextBox();
             DataSearchList list = new DataSearchList();
-            using (Host.Show(textBox, list))
+            using (Host.ShowTextBoxList(textBox, list, Host.Cities()))
             {
-                Host.Bind(list, Host.Cities());
                 list.HideColumn[0] = true;
                 list.ColumnWidth[1] = 140;
-                list.DataSearchTextBox = textBox;
-                textBox.Focus();
                 textBox.Text = "Bern";
 
                 Host.Key(textBox, Keys.Return);

@@ -35,6 +35,16 @@ namespace DataSearchListTests
             return form;
         }
 
+        // A shown Form with the TextBox, bound to the list over the table, in focus.
+        public static Form ShowTextBoxList(TextBox textBox, DataSearchList list, DataTable table)
+        {
+            Form form = Show(textBox, list);
+            Bind(list, table);
+            list.DataSearchTextBox = textBox;
+            textBox.Focus();
+            return form;
+        }
+
         // Sets SourceDataTable, ReturnCol 1 and TagCol 0; returns how often the trial notice showed.
         public static int Bind(DataSearchList list, DataTable table)
         {
