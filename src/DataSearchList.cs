@@ -333,7 +333,7 @@ namespace EvriTor
             set
             {
                 datasearchtextbox = value;
-                if (datasearchtextbox != null && k==null)
+                if (datasearchtextbox != null)
                 {
                     k = new KeyEventHandler(datasearchtextbox_KeyDown);
                     Attachevent(datasearchtextbox, "KeyDown", k);
@@ -904,7 +904,7 @@ namespace EvriTor
                     int pos = 0;
                     pos = FindPosAndPosition(datasearchtextbox.Text);
 
-                    if (pos == -1 && e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.Control && e.KeyCode != Keys.Return)
+                    if (pos == -1 && e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.ControlKey && e.KeyCode != Keys.Return)
                     {
                         if (datasearchtextbox.Text.Length > 0)
                         {
@@ -941,8 +941,8 @@ namespace EvriTor
             {
                 if (e.KeyCode == Keys.Return)
                 {
-                    Visible = false;
                     FillValues();
+                    Visible = false;
                     raiseokpressevent();
                 }
                 if (e.KeyCode == Keys.Escape)
@@ -1074,7 +1074,7 @@ namespace EvriTor
                             datasearchtextbox.SelectionLength = datasearchtextbox.Text.Length - position;
                             oldRowTemp = null;
                         }
-                        else if (e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.Control && e.KeyCode != Keys.Return)
+                        else if (e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.ControlKey && e.KeyCode != Keys.Return)
                         {
                             setPosition(false);
                             if (datasearchtextbox.Text.Length > 0)
@@ -1321,7 +1321,7 @@ namespace EvriTor
                                 pos = -1;
                             }
 
-                            if (pos == -1 && e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.Control && e.KeyCode != Keys.Return)
+                            if (pos == -1 && e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.ControlKey && e.KeyCode != Keys.Return)
                             {
                                 if (objTextBox.Text.Length > 0)
                                 {
@@ -1392,7 +1392,7 @@ namespace EvriTor
                                 objTextBox.SelectionLength = objTextBox.Text.Length - position;
                                 oldRowTemp = null;
                             }
-                            else if (e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.Control && e.KeyCode != Keys.Return)
+                            else if (e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.ControlKey && e.KeyCode != Keys.Return)
                             {
                                 setPosition(false);
                                 if (objTextBox.Text.Length > 0)
@@ -1493,7 +1493,7 @@ namespace EvriTor
                     if (bGrid)
                     {
                         SetPositionGrid();
-                        FindPosAndPosition((string)datasearchgrid.CurrentCell.Value);
+                        FindPosAndPosition(Convert.ToString(datasearchgrid.CurrentCell.Value));
                     }
                 }
                 Focus();
@@ -1758,7 +1758,7 @@ namespace EvriTor
                 string OldText = "";
                 string sFindValue = "";
                 int pos = 0;
-                sFindValue = (string)datasearchgrid.CurrentRow.Cells[gridshowcol].Value;
+                sFindValue = Convert.ToString(datasearchgrid.CurrentRow.Cells[gridshowcol].Value);
                 pos = FindPosAndPosition(sFindValue);
 
                 if (datasearchgrid.CurrentRow.Cells[gridshowcol].Tag == null)

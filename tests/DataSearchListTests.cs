@@ -109,20 +109,34 @@ namespace DataSearchListTests
             }
         }
 
-        static DataGridView CityGrid()
+        // Three empty rows of City and Note; a table-bound grid holds them as database nulls.
+        static DataGridView CityGrid(bool tableBound = false)
         {
             DataGridView grid = new DataGridView();
+            grid.AllowUserToAddRows = false;
+            if (tableBound)
+            {
+                DataTable table = new DataTable();
+                table.Columns.Add("City");
+                table.Columns.Add("Note");
+                table.Rows.Add();
+                table.Rows.Add();
+                table.Rows.Add();
+                grid.DataSource = table;
+                return grid;
+            }
             grid.Columns.Add("City", "City");
             grid.Columns.Add("Note", "Note");
-            grid.AllowUserToAddRows = false;
             grid.Rows.Add(3);
             return grid;
         }
 
-        [Fact]
-        public void GridSearchCompletesTheCellWhenLeavingIt()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void GridSearchCompletesTheCellWhenLeavingIt(bool tableBound)
         {
-            DataGridView grid = CityGrid();
+            DataGridView grid = CityGrid(tableBound);
             DataSearchList list = new DataSearchList();
             using (Host.Show(grid, list))
             {
@@ -132,6 +146,10 @@ namespace DataSearchListTests
                 int ok = 0;
                 list.OKPressed += () => ok++;
                 grid.Focus();
+                grid.CurrentCell = grid[0, 2];
+                Host.Raise(grid, "OnKeyDown", new KeyEventArgs(Keys.Return));
+                Assert.True(list.ContainsFocus);
+                Host.Key(Host.Grid(list), Keys.Escape);
 
                 foreach (int row in new[] { 0, 1 })
                 {
