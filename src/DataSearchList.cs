@@ -231,7 +231,6 @@ namespace EvriTor
         string PreviousColumnName = "";
         long PreviousRow = 0;
         DateTime dtPreviousTime;
-        DateTime dtTempComp;
 
         TextBox datasearchtextbox;
         DataGridView datasearchgrid;
@@ -912,7 +911,7 @@ namespace EvriTor
                         }
                     }
                 }
-                if (!Visible && e.KeyValue == 13)
+                if (!Visible && e.KeyCode == Keys.Return)
                 {
                     setPosition(false);
                 }
@@ -971,7 +970,7 @@ namespace EvriTor
                         {
                             stringToSearch = e.KeyChar.ToString();
                         }
-                        else if (dtPreviousTime == dtTempComp)
+                        else if (dtPreviousTime == DateTime.MinValue)
                         {
                             stringToSearch = e.KeyChar.ToString();
                             dtPreviousTime = DateTime.Now;
@@ -1331,7 +1330,7 @@ namespace EvriTor
                         }
                         sourcedt = null;
                     }
-                    if (!Visible && e.KeyValue == 13)
+                    if (!Visible && e.KeyCode == Keys.Return)
                     {
                         setPosition(false);
                     }
