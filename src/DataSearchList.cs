@@ -238,10 +238,8 @@ namespace EvriTor
         string m_User = "";
         string m_Key = "";
 
-        KeyEventHandler k;
-        KeyEventHandler gk;
-        KeyEventHandler gek;
-        Control gec;
+        KeyEventHandler gridKeyDownHandler;
+        Control editingControl;
 
         DataTable sourceDataTable;
         Form oParent;
@@ -334,17 +332,13 @@ namespace EvriTor
                 datasearchtextbox = value;
                 if (datasearchtextbox != null)
                 {
-                    k = new KeyEventHandler(datasearchtextbox_KeyDown);
-                    Attachevent(datasearchtextbox, "KeyDown", k);
+                    Attachevent(datasearchtextbox, "KeyDown", new KeyEventHandler(datasearchtextbox_KeyDown));
 
-                    EventHandler d = new EventHandler(datasearchtextbox_DoubleClick);
-                    Attachevent(datasearchtextbox, "DoubleClick", d);
+                    Attachevent(datasearchtextbox, "DoubleClick", new EventHandler(datasearchtextbox_DoubleClick));
 
-                    EventHandler b = new EventHandler(datasearchtextbox_LostFocus);
-                    Attachevent(datasearchtextbox, "LostFocus", b);
+                    Attachevent(datasearchtextbox, "LostFocus", new EventHandler(datasearchtextbox_LostFocus));
 
-                    KeyEventHandler c = new KeyEventHandler(datasearchtextbox_KeyUp);
-                    Attachevent(datasearchtextbox, "KeyUp", c);
+                    Attachevent(datasearchtextbox, "KeyUp", new KeyEventHandler(datasearchtextbox_KeyUp));
 
                 }
             }
@@ -364,34 +358,28 @@ namespace EvriTor
             set
             {
                 datasearchgrid = value;
-                if (datasearchgrid != null && gk == null)
+                if (datasearchgrid != null && gridKeyDownHandler == null)
                 {
-                    EventSuppressResume d = new EventSuppressResume(datasearchgrid);
-                    d.Suppress();
+                    EventSuppressResume gridEvents = new EventSuppressResume(datasearchgrid);
+                    gridEvents.Suppress();
 
-                    gk = new KeyEventHandler(datasearchgrid_KeyDown);
-                    datasearchgrid.KeyDown += gk;
+                    gridKeyDownHandler = new KeyEventHandler(datasearchgrid_KeyDown);
+                    datasearchgrid.KeyDown += gridKeyDownHandler;
 
-                    DataGridViewCellEventHandler p = new DataGridViewCellEventHandler(datasearchgrid_CellDoubleClick);
-                    datasearchgrid.CellDoubleClick += p;
+                    datasearchgrid.CellDoubleClick += new DataGridViewCellEventHandler(datasearchgrid_CellDoubleClick);
 
-                    ScrollEventHandler s = new ScrollEventHandler(datasearchgrid_Scroll);
-                    datasearchgrid.Scroll += s;
+                    datasearchgrid.Scroll += new ScrollEventHandler(datasearchgrid_Scroll);
 
-                    DataGridViewCellEventHandler m = new DataGridViewCellEventHandler(datasearchgrid_CellEnter);
-                    datasearchgrid.CellEnter += m;
+                    datasearchgrid.CellEnter += new DataGridViewCellEventHandler(datasearchgrid_CellEnter);
 
-                    DataGridViewCellMouseEventHandler l = new DataGridViewCellMouseEventHandler(datasearchgrid_ColumnHeaderMouseClick);
-                    datasearchgrid.ColumnHeaderMouseClick += l;
+                    datasearchgrid.ColumnHeaderMouseClick += new DataGridViewCellMouseEventHandler(datasearchgrid_ColumnHeaderMouseClick);
 
-                    DataGridViewCellCancelEventHandler j = new DataGridViewCellCancelEventHandler(datasearchgrid_CellBeginEdit);
-                    datasearchgrid.CellBeginEdit += j;
+                    datasearchgrid.CellBeginEdit += new DataGridViewCellCancelEventHandler(datasearchgrid_CellBeginEdit);
 
-                    DataGridViewEditingControlShowingEventHandler e = new DataGridViewEditingControlShowingEventHandler(datasearchgrid_EditingControlShowing);
-                    datasearchgrid.EditingControlShowing += e;
+                    datasearchgrid.EditingControlShowing += new DataGridViewEditingControlShowingEventHandler(datasearchgrid_EditingControlShowing);
 
-                    d.Resume();
-                    d = null;
+                    gridEvents.Resume();
+                    gridEvents = null;
 
                 }
             }
@@ -1198,18 +1186,14 @@ namespace EvriTor
         {
             try
             {
-                if (gec != datasearchgrid.EditingControl)
+                if (editingControl != datasearchgrid.EditingControl)
                 {
-                    gec = datasearchgrid.EditingControl;
-                    gek = new KeyEventHandler(EditingControl_KeyDown);
-                    Attachevent(datasearchgrid.EditingControl, "KeyDown", gek);
+                    editingControl = datasearchgrid.EditingControl;
+                    Attachevent(datasearchgrid.EditingControl, "KeyDown", new KeyEventHandler(EditingControl_KeyDown));
 
-                    KeyEventHandler l1 = new KeyEventHandler(EditingControl_KeyUp);
-                    Attachevent(datasearchgrid.EditingControl, "KeyUp", l1);
+                    Attachevent(datasearchgrid.EditingControl, "KeyUp", new KeyEventHandler(EditingControl_KeyUp));
 
-                    EventHandler h = new EventHandler(EditingControl_LostFocus);
-
-                    Attachevent(datasearchgrid.EditingControl, "LostFocus", h);
+                    Attachevent(datasearchgrid.EditingControl, "LostFocus", new EventHandler(EditingControl_LostFocus));
                 }
             }
             catch
