@@ -739,7 +739,6 @@ namespace EvriTor
                     object eventObj=fi.GetValue(target);
 
                     Delegate existinghandler=list[eventObj];
-                    object value=fi.GetValue(target); 
                     if (existinghandler != null)
                     {
                         Delegate[] OldExistingDelegates =  existinghandler.GetInvocationList();
@@ -888,8 +887,7 @@ namespace EvriTor
 
                 if (autocomplete)
                 {
-                    int pos = 0;
-                    pos = FindPosAndPosition(datasearchtextbox.Text);
+                    int pos = FindPosAndPosition(datasearchtextbox.Text);
 
                     if (pos == -1 && e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.ControlKey && e.KeyCode != Keys.Return)
                     {
@@ -1055,11 +1053,9 @@ namespace EvriTor
                             {
                                 position = position - 1;
                             }
-                            DataGridViewRow oldRowTemp = dataGridView1.Rows[pos];
-                            datasearchtextbox.Text = oldRowTemp.Cells[ReturnCol].Value.ToString();
+                            datasearchtextbox.Text = dataGridView1.Rows[pos].Cells[ReturnCol].Value.ToString();
                             datasearchtextbox.SelectionStart = position;
                             datasearchtextbox.SelectionLength = datasearchtextbox.Text.Length - position;
-                            oldRowTemp = null;
                         }
                         else if (e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.ControlKey && e.KeyCode != Keys.Return)
                         {
@@ -1294,8 +1290,7 @@ namespace EvriTor
                             {
                                 BindingSource bs = new BindingSource();
                                 bs.DataSource = sourcedt;
-                                int ipos = bs.Find(sFindColumn, objTextBox.Text);
-                                pos = ipos;
+                                pos = bs.Find(sFindColumn, objTextBox.Text);
                                 bs.Dispose();
                                 bs = null;
                             }
@@ -1369,11 +1364,9 @@ namespace EvriTor
                                 {
                                     position = position - 1;
                                 }
-                                DataGridViewRow oldRowTemp = dataGridView1.Rows[pos];
-                                objTextBox.Text = oldRowTemp.Cells[ReturnCol].Value.ToString();
+                                objTextBox.Text = dataGridView1.Rows[pos].Cells[ReturnCol].Value.ToString();
                                 objTextBox.SelectionStart = position;
                                 objTextBox.SelectionLength = objTextBox.Text.Length - position;
-                                oldRowTemp = null;
                             }
                             else if (e.KeyCode != Keys.Escape && e.KeyCode != Keys.Delete && e.KeyCode != Keys.ControlKey && e.KeyCode != Keys.Return)
                             {
@@ -1688,8 +1681,7 @@ namespace EvriTor
             try
             {
                 string OldText = "";
-                int pos = 0;
-                pos = FindPosAndPosition(datasearchtextbox.Text);
+                int pos = FindPosAndPosition(datasearchtextbox.Text);
 
                 if (datasearchtextbox.Tag == null)
                 {
@@ -1739,10 +1731,8 @@ namespace EvriTor
             try
             {
                 string OldText = "";
-                string sFindValue = "";
-                int pos = 0;
-                sFindValue = Convert.ToString(datasearchgrid.CurrentRow.Cells[gridshowcol].Value);
-                pos = FindPosAndPosition(sFindValue);
+                string sFindValue = Convert.ToString(datasearchgrid.CurrentRow.Cells[gridshowcol].Value);
+                int pos = FindPosAndPosition(sFindValue);
 
                 if (datasearchgrid.CurrentRow.Cells[gridshowcol].Tag == null)
                 {
@@ -1803,10 +1793,9 @@ namespace EvriTor
                     }
                     else
                     {
-                        ArgumentOutOfRangeException myex = new ArgumentOutOfRangeException(
+                        throw new ArgumentOutOfRangeException(
                             "Index", "Index should be between 0 and " + (bTemp.Length - 1).ToString() + "."
                             );
-                        throw myex;
                     }
                 }
                 get
@@ -1817,10 +1806,9 @@ namespace EvriTor
                     }
                     else
                     {
-                        ArgumentOutOfRangeException myex = new ArgumentOutOfRangeException(
+                        throw new ArgumentOutOfRangeException(
                                 "Index", "Index should be between 0 and " + (bTemp.Length - 1).ToString() + "."
                                 );
-                        throw myex;
                     }
                 }
             }
@@ -1862,10 +1850,9 @@ namespace EvriTor
                     }
                     else
                     {
-                        ArgumentOutOfRangeException myex = new ArgumentOutOfRangeException(
+                        throw new ArgumentOutOfRangeException(
                                 "Index", "Index should be between 0 and " + (dTemp.Length - 1).ToString() + "."
                                 );
-                        throw myex;
                     }
                 }
                 set
@@ -1876,10 +1863,9 @@ namespace EvriTor
                     }
                     else
                     {
-                        ArgumentOutOfRangeException myex = new ArgumentOutOfRangeException(
+                        throw new ArgumentOutOfRangeException(
                             "Index", "Index should be between 0 and " + (dTemp.Length - 1).ToString() + "."
                             );
-                        throw myex;
                     }
                 }
             }
