@@ -950,7 +950,7 @@ namespace EvriTor
                 {
                     if (dataGridView1.CurrentCell != null)
                     {
-                        string sCurrentColumnName = sourcedt.Columns[returncol].ColumnName.ToString();
+                        string sCurrentColumnName = sourcedt.Columns[returncol].ColumnName;
 
                         if (dataGridView1.CurrentRow.Index != PreviousRow)
                         {
@@ -1023,7 +1023,7 @@ namespace EvriTor
                     DataTable sourcedt = (DataTable)dataGridView1.DataSource;
                     if (sourcedt != null)
                     {
-                        string sFindColumn = sourcedt.Columns[returncol].ColumnName.ToString();
+                        string sFindColumn = sourcedt.Columns[returncol].ColumnName;
                         if (datasearchtextbox.Text != "")
                         {
                             DataRow[] RowBuffer = sourcedt.Select("[" + sFindColumn + "] +'' like '" + EscapeLikeValue(datasearchtextbox.Text) + "%'", "[" + sFindColumn + "]" + " asc");
@@ -1283,7 +1283,7 @@ namespace EvriTor
                         DataTable sourcedt = (DataTable)dataGridView1.DataSource;
                         if (sourcedt != null)
                         {
-                            string sFindColumn = sourcedt.Columns[returncol].ColumnName.ToString();
+                            string sFindColumn = sourcedt.Columns[returncol].ColumnName;
 
                             TextBox objTextBox = datasearchgrid.EditingControl as TextBox;
                             if (!string.IsNullOrEmpty(objTextBox.Text))
@@ -1332,7 +1332,7 @@ namespace EvriTor
                         DataTable sourcedt = (DataTable)dataGridView1.DataSource;
                         if (sourcedt != null)
                         {
-                            string sFindColumn = sourcedt.Columns[returncol].ColumnName.ToString();
+                            string sFindColumn = sourcedt.Columns[returncol].ColumnName;
                             TextBox objTextBox = datasearchgrid.EditingControl as TextBox;
 
                             if (objTextBox.Text != "")
@@ -1418,7 +1418,7 @@ namespace EvriTor
                 DataTable sourcedt = (DataTable)dataGridView1.DataSource;
                 if (sourcedt != null)
                 {
-                    string sFindColumn = sourcedt.Columns[returncol].ColumnName.ToString();
+                    string sFindColumn = sourcedt.Columns[returncol].ColumnName;
                     if (!string.IsNullOrEmpty(sFindString))
                     {
                         BindingSource bs = new BindingSource();
