@@ -1515,7 +1515,7 @@ namespace EvriTor
         {
             try
             {
-                int topRR, topBB, leftRR, leftBB;
+                int bottomWhenBelow, topWhenAbove, rightWhenLeftAligned, leftWhenRightAligned;
                 int LeftAdd = 0;
                 int TopAdd = 0;
 
@@ -1538,25 +1538,25 @@ namespace EvriTor
                 int iHeight = cr.Height;
                 int iWidth = cr.Width;
 
-                topBB = TopAdd + datasearchgrid.Top + iTop - Height;
-                topRR = TopAdd + datasearchgrid.Top + iTop + iHeight + Height;
+                topWhenAbove = TopAdd + datasearchgrid.Top + iTop - Height;
+                bottomWhenBelow = TopAdd + datasearchgrid.Top + iTop + iHeight + Height;
 
-                leftBB = LeftAdd + datasearchgrid.Left + iLeft + iWidth - Width;
-                leftRR = LeftAdd + datasearchgrid.Left + iLeft + Width;
+                leftWhenRightAligned = LeftAdd + datasearchgrid.Left + iLeft + iWidth - Width;
+                rightWhenLeftAligned = LeftAdd + datasearchgrid.Left + iLeft + Width;
 
-                if (topRR > Parent.Height)
+                if (bottomWhenBelow > Parent.Height)
                 {
-                    if (topBB > 0)
+                    if (topWhenAbove > 0)
                     {
-                        Top = topBB;
+                        Top = topWhenAbove;
                     }
-                    else if (topBB < 0)
+                    else if (topWhenAbove < 0)
                     {
                         Top = TopAdd + datasearchgrid.Top + iTop + iHeight;
                     }
-                    else if ((topRR - Height) > Math.Abs(topBB))
+                    else if ((bottomWhenBelow - Height) > Math.Abs(topWhenAbove))
                     {
-                        Top = topBB;
+                        Top = topWhenAbove;
                     }
                 }
                 else
@@ -1564,19 +1564,19 @@ namespace EvriTor
                     Top = TopAdd + datasearchgrid.Top + iTop + iHeight;
                 }
 
-                if (leftRR > Parent.Width)
+                if (rightWhenLeftAligned > Parent.Width)
                 {
-                    if (leftBB > 0)
+                    if (leftWhenRightAligned > 0)
                     {
-                        Left = leftBB;
+                        Left = leftWhenRightAligned;
                     }
-                    else if (leftBB < 0)
+                    else if (leftWhenRightAligned < 0)
                     {
                         Left = 2;
                     }
-                    else if ((leftRR - Width) > Math.Abs(leftBB))
+                    else if ((rightWhenLeftAligned - Width) > Math.Abs(leftWhenRightAligned))
                     {
-                        Left = leftBB;
+                        Left = leftWhenRightAligned;
                     }
                 }
                 else
@@ -1594,7 +1594,7 @@ namespace EvriTor
         {
             try
             {
-                int topRR, topBB, leftRR, leftBB;
+                int bottomWhenBelow, topWhenAbove, rightWhenLeftAligned, leftWhenRightAligned;
                 int LeftAdd = 0;
                 int TopAdd = 0;
 
@@ -1610,21 +1610,21 @@ namespace EvriTor
                 oParent = (Form)oControl;
                 oControl = null;
 
-                topBB = TopAdd + datasearchtextbox.Top + -Height;
-                topRR = TopAdd + datasearchtextbox.Top + datasearchtextbox.Height + Height;
+                topWhenAbove = TopAdd + datasearchtextbox.Top - Height;
+                bottomWhenBelow = TopAdd + datasearchtextbox.Top + datasearchtextbox.Height + Height;
 
-                leftBB = LeftAdd + datasearchtextbox.Left + datasearchtextbox.Width - Width;
-                leftRR = LeftAdd + datasearchtextbox.Left + Width;
+                leftWhenRightAligned = LeftAdd + datasearchtextbox.Left + datasearchtextbox.Width - Width;
+                rightWhenLeftAligned = LeftAdd + datasearchtextbox.Left + Width;
 
-                if (topRR > Parent.Height)
+                if (bottomWhenBelow > Parent.Height)
                 {
-                    if (topBB > 0)
+                    if (topWhenAbove > 0)
                     {
-                        Top = topBB;
+                        Top = topWhenAbove;
                     }
-                    else if ((topRR - Height) > Math.Abs(topBB))
+                    else if ((bottomWhenBelow - Height) > Math.Abs(topWhenAbove))
                     {
-                        Top = topBB;
+                        Top = topWhenAbove;
                     }
                 }
                 else
@@ -1632,15 +1632,15 @@ namespace EvriTor
                     Top = TopAdd + datasearchtextbox.Top + datasearchtextbox.Height;
                 }
 
-                if (leftRR > Parent.Width)
+                if (rightWhenLeftAligned > Parent.Width)
                 {
-                    if (leftBB > 0)
+                    if (leftWhenRightAligned > 0)
                     {
-                        Left = leftBB;
+                        Left = leftWhenRightAligned;
                     }
-                    else if ((leftRR - Width) > Math.Abs(leftBB))
+                    else if ((rightWhenLeftAligned - Width) > Math.Abs(leftWhenRightAligned))
                     {
-                        Left = leftBB;
+                        Left = leftWhenRightAligned;
                     }
                 }
                 else
@@ -1680,16 +1680,16 @@ namespace EvriTor
         {
             try
             {
-                string OldText = "";
+                string OldTag = "";
                 int pos = FindPosAndPosition(datasearchtextbox.Text);
 
                 if (datasearchtextbox.Tag == null)
                 {
-                    OldText = "";
+                    OldTag = "";
                 }
                 else
                 {
-                    OldText = datasearchtextbox.Tag.ToString();
+                    OldTag = datasearchtextbox.Tag.ToString();
                 }
 
                 if (pos != -1)
@@ -1703,7 +1703,7 @@ namespace EvriTor
                     datasearchtextbox.Tag = "";
                 }
 
-                if (OldText != (string)datasearchtextbox.Tag)
+                if (OldTag != (string)datasearchtextbox.Tag)
                 {
                     if ((string)datasearchtextbox.Tag == "")
                     {
@@ -1730,17 +1730,17 @@ namespace EvriTor
         {
             try
             {
-                string OldText = "";
+                string OldTag = "";
                 string sFindValue = Convert.ToString(datasearchgrid.CurrentRow.Cells[gridshowcol].Value);
                 int pos = FindPosAndPosition(sFindValue);
 
                 if (datasearchgrid.CurrentRow.Cells[gridshowcol].Tag == null)
                 {
-                    OldText = "";
+                    OldTag = "";
                 }
                 else
                 {
-                    OldText = datasearchgrid.CurrentRow.Cells[gridshowcol].Tag.ToString();
+                    OldTag = datasearchgrid.CurrentRow.Cells[gridshowcol].Tag.ToString();
                 }
 
                 if (pos != -1)
@@ -1753,7 +1753,7 @@ namespace EvriTor
                     datasearchgrid.CurrentRow.Cells[gridshowcol].Value = "";
                     datasearchgrid.CurrentRow.Cells[gridshowcol].Tag = "";
                 }
-                if (OldText != (string)datasearchgrid.CurrentRow.Cells[gridshowcol].Tag)
+                if (OldTag != (string)datasearchgrid.CurrentRow.Cells[gridshowcol].Tag)
                 {
                     if ((string)datasearchgrid.CurrentRow.Cells[gridshowcol].Tag == "")
                     {
@@ -1781,33 +1781,33 @@ namespace EvriTor
         /// </summary>
         public class HideCol
         {
-            private bool[] bTemp;
+            private bool[] hidden;
 
             public bool this[int Index]
             {
                 set
                 {
-                    if (Index >= 0 & Index < bTemp.Length)
+                    if (Index >= 0 & Index < hidden.Length)
                     {
-                        bTemp[Index] = value;
+                        hidden[Index] = value;
                     }
                     else
                     {
                         throw new ArgumentOutOfRangeException(
-                            "Index", "Index should be between 0 and " + (bTemp.Length - 1).ToString() + "."
+                            "Index", "Index should be between 0 and " + (hidden.Length - 1).ToString() + "."
                             );
                     }
                 }
                 get
                 {
-                    if (Index >= 0 & Index < bTemp.Length)
+                    if (Index >= 0 & Index < hidden.Length)
                     {
-                        return bTemp[Index];
+                        return hidden[Index];
                     }
                     else
                     {
                         throw new ArgumentOutOfRangeException(
-                                "Index", "Index should be between 0 and " + (bTemp.Length - 1).ToString() + "."
+                                "Index", "Index should be between 0 and " + (hidden.Length - 1).ToString() + "."
                                 );
                     }
                 }
@@ -1819,17 +1819,17 @@ namespace EvriTor
 
             public HideCol(long ColumnCount)
             {
-                bTemp = new bool[ColumnCount];
+                hidden = new bool[ColumnCount];
             }
         }
 
         /// <summary>
-        /// WidthCol with the dTemp size as n, where n can be the columncount of the source bound datagridview, width = datagridview.column(index).width, can be used to set the preffered widths for the 
+        /// WidthCol with n widths, where n can be the columncount of the source bound datagridview, width = datagridview.column(index).width, can be used to set the preffered widths for the 
         /// child grid
         /// </summary>
         public class WidthCol
         {
-            private int[] dTemp;
+            private int[] widths;
 
             public WidthCol()
             {
@@ -1837,34 +1837,34 @@ namespace EvriTor
 
             public WidthCol(int nSize)
             {
-                dTemp = new int[nSize];
+                widths = new int[nSize];
             }
 
             public int this[int Index]
             {
                 get
                 {
-                    if (Index >= 0 & Index < dTemp.Length)
+                    if (Index >= 0 & Index < widths.Length)
                     {
-                        return dTemp[Index];
+                        return widths[Index];
                     }
                     else
                     {
                         throw new ArgumentOutOfRangeException(
-                                "Index", "Index should be between 0 and " + (dTemp.Length - 1).ToString() + "."
+                                "Index", "Index should be between 0 and " + (widths.Length - 1).ToString() + "."
                                 );
                     }
                 }
                 set
                 {
-                    if (Index >= 0 & Index < dTemp.Length)
+                    if (Index >= 0 & Index < widths.Length)
                     {
-                        dTemp[Index] = value;
+                        widths[Index] = value;
                     }
                     else
                     {
                         throw new ArgumentOutOfRangeException(
-                            "Index", "Index should be between 0 and " + (dTemp.Length - 1).ToString() + "."
+                            "Index", "Index should be between 0 and " + (widths.Length - 1).ToString() + "."
                             );
                     }
                 }
